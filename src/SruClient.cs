@@ -282,10 +282,10 @@ namespace Sru
             xDoc.XmlResolver = null;
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xDoc.NameTable);
 
-            // The results of the previous search are cleared. MainEntry is not cleared, so main
-            // entries keep accumulating across calls.
+            // The results of the previous search are cleared.
             RecordSet.Clear();
             title.Clear();
+            MainEntry.Clear();
             rawXML = "";
 
             XmlTextReader xReader;
@@ -555,19 +555,18 @@ namespace Sru
 
                                 }
 
-                                // This path is rooted at marc:collection, while the title query is
-                                // rooted at marc:record.
-                                XNL = xDoc.SelectNodes("marc:collection/marc:record/marc:datafield[starts-with(@tag,'1')]/marc:subfield[@code='a']", nsmgr);
+                                // Every 1XX $a of the record is added as a main entry.
+                                XNL2 = xDoc.SelectNodes("marc:record/marc:datafield[starts-with(@tag,'1')]/marc:subfield[@code='a']", nsmgr);
 
-                                if (XNL == null)
+                                if (XNL2 == null)
                                 {
                                     nsmgr = new XmlNamespaceManager(xDoc.NameTable);
                                     nsmgr.AddNamespace("", "http://www.loc.gov/MARC21/slim");
 
-                                    XNL = xDoc.SelectNodes("record/datafield[starts-with(@tag,'1')]/subfield[@code='a']]", nsmgr);
+                                    XNL2 = xDoc.SelectNodes("record/datafield[starts-with(@tag,'1')]/subfield[@code='a']]", nsmgr);
                                 }
 
-                                foreach (XmlNode xNOD in XNL)
+                                foreach (XmlNode xNOD in XNL2)
                                 {
                                     MainEntry.Add(xNOD.InnerText);
                                 }
