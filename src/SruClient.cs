@@ -728,7 +728,7 @@ namespace Sru
             // maximumRecords 30. Convert.ToInt32 throws if either value is not numeric.
             if ((Convert.ToInt32(recPos) < Convert.ToInt32(RetrievedRecords)) && (Convert.ToInt32(recPos) < total))
             {
-                sruQuery_Ex(sQuery, Convert.ToInt32(recPos) + 1, total - Convert.ToInt32(recPos), sSchema, total);
+                return sruQuery_Ex(sQuery, Convert.ToInt32(recPos) + 1, total - Convert.ToInt32(recPos), sSchema, total);
             }
 
             return true;
